@@ -1,5 +1,8 @@
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
+using System.Linq;
+using System.Text;
 using Windows.Win32;
 using Windows.Win32.Foundation;
 using Windows.Win32.Graphics.Gdi;
@@ -144,6 +147,29 @@ internal static class ClipboardNative
         }
 
         return text;
+    }
+
+    /// <returns>The paths of a <c>DROPFILES</c> block, in order, or null when there is none.</returns>
+    /// <remarks>The reverse of <see cref="ClipboardBlobs.DropFiles"/>, which always writes UTF-16 paths.</remarks>
+    public static string[]? CopyFiles(nint handle)
+    {
+        string[]? files = null;
+        byte[]? bytes = CopyBytes(handle);
+        if (bytes is { Length: >= ClipboardBlobs.DropFilesHeaderBytes })
+        {
+            // pFiles, the first field, is where the path list begins.
+            uint start = BinaryPrimitives.ReadUInt32LittleEndian(bytes);
+            if (start <= bytes.Length)
+            {
+                // Without fWide the paths are single-byte characters.
+                bool wide = BinaryPrimitives.ReadInt32LittleEndian(bytes.AsSpan(ClipboardBlobs.DropFilesWideOffset)) != 0;
+                string list = (wide ? Encoding.Unicode : Encoding.Latin1).GetString(bytes, (int)start, bytes.Length - (int)start);
+                // Each path ends in a null and the list ends at the first empty path.
+                files = [.. list.Split('\0').TakeWhile(path => path.Length > 0)];
+            }
+        }
+
+        return files;
     }
 
     public static unsafe bool PutBytes(uint format, ReadOnlySpan<byte> bytes)
