@@ -323,9 +323,9 @@ internal sealed class Win32Clipboard : IClipboard
 
             // Bitmap, palette and metafile-picture handles would read as garbage bytes, so they
             // are refused with a hint.
-            if (Win32Clipboard.HandleFormats.TryGetValue(id, out string? bitmap))
+            if (Win32Clipboard.HandleFormats.TryGetValue(id, out string? alternative))
             {
-                string refused = $"[Clipboard] {format} is a GDI handle rather than bytes and cannot be read as bytes; read {bitmap} instead.";
+                string refused = $"[Clipboard] {format} is a GDI handle rather than bytes and cannot be read as bytes; read {alternative} instead.";
                 clipboard.logger.LogWarn(refused);
                 return null;
             }
@@ -426,9 +426,9 @@ internal sealed class Win32Clipboard : IClipboard
                 return clipboard.api.PutMetafile(bytes);
             }
 
-            if (Win32Clipboard.HandleFormats.TryGetValue(id, out string? bitmap))
+            if (Win32Clipboard.HandleFormats.TryGetValue(id, out string? alternative))
             {
-                string refused = $"[Clipboard] {format} carries a GDI handle rather than bytes and cannot be written as bytes; write {bitmap} instead.";
+                string refused = $"[Clipboard] {format} carries a GDI handle rather than bytes and cannot be written as bytes; write {alternative} instead.";
                 clipboard.logger.LogWarn(refused);
                 return false;
             }
