@@ -325,8 +325,7 @@ internal sealed class Win32Clipboard : IClipboard
             // are refused with a hint.
             if (Win32Clipboard.HandleFormats.TryGetValue(id, out string? alternative))
             {
-                string refused = $"[Clipboard] {format} is a GDI handle rather than bytes and cannot be read as bytes; read {alternative} instead.";
-                clipboard.logger.LogWarn(refused);
+                clipboard.logger.LogWarn($"[Clipboard] {format} is a GDI handle rather than bytes and cannot be read as bytes; read {alternative} instead.");
                 return null;
             }
 
@@ -428,8 +427,7 @@ internal sealed class Win32Clipboard : IClipboard
 
             if (Win32Clipboard.HandleFormats.TryGetValue(id, out string? alternative))
             {
-                string refused = $"[Clipboard] {format} carries a GDI handle rather than bytes and cannot be written as bytes; write {alternative} instead.";
-                clipboard.logger.LogWarn(refused);
+                clipboard.logger.LogWarn($"[Clipboard] {format} carries a GDI handle rather than bytes and cannot be written as bytes; write {alternative} instead.");
                 return false;
             }
 
